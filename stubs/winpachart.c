@@ -102,7 +102,6 @@ static Module *reach(short addr)
             m->zero[c] = 4;
             m->full[c] = 20;
         }
-        m->last = now();
     }
     strcpy(m->name, name);
     strcpy(m->fw, fw);
